@@ -1,7 +1,7 @@
 using System.Windows;
 using Velopack;
 using VltkControlCenter.Services;
-using StringTable = App.Strings.StringTable;
+using StringTable = App.Resources.StringTable;
 
 namespace VltkControlCenter;
 
@@ -47,7 +47,7 @@ public partial class App : Application
             {
                 splash.tc("Memvalidasi lisensi");
                 LicenseManager = new Licensing.LicenseManager(CommercialOptions);
-                var validation = await LicenseManager.ValidateStoredLicenseAsync(offlineAllowed: true);
+                var validation = await LicenseManager.ValidateStoredLicenseAsync(requireOnline: false);
                 // Every await may resume after the splash was closed, so each one is followed by a
                 // shutdown check.
                 if (Dispatcher.HasShutdownStarted)
@@ -103,7 +103,7 @@ public partial class App : Application
                     {
                         var targetVersion = updateResult.Update.TargetFullRelease.Version;
                         splash.tc($"Mengunduh v{targetVersion}");
-                        await updates.DownloadAndRestartAsync(updateResult.Update, splash.tc, () => splash.tc(StringTable.GetString339(), null));
+                        await updates.DownloadAndRestartAsync(updateResult.Update, splash.tc, () => splash.tc(StringTable.CachedString339(), null));
                         if (Dispatcher.HasShutdownStarted)
                         {
                             return;

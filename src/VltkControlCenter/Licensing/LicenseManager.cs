@@ -293,6 +293,29 @@ public sealed partial class LicenseManager
         return await httpClient.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
     }
 
+    private async Task<LicenseResponse> SendLicenseRequestAsync(string path, object? payload, CancellationToken cancellationToken)
+    {
+        using var response = await SendHttpAsync(_httpClient, new Uri(new Uri(_options.ApiBaseUrl), path), payload, cancellationToken);
+        if (!response.IsSuccessStatusCode)
+        {
+            // A refusal is thrown as LicenseCheckException, so the caller never replaces it with
+            // the offline lease. A body that is not JSON still gives the generic message.
+            string? message = null;
+            try
+            {
+                message = (await response.Content.ReadFromJsonAsync<LicenseResponse>(_jsonOptions, cancellationToken))?.Message;
+            }
+            catch (JsonException)
+            {
+            }
+
+            throw new LicenseCheckException(message ?? SuiteCopy.LicenseValidationFailedMessage);
+        }
+
+        return await response.Content.ReadFromJsonAsync<LicenseResponse>(_jsonOptions, cancellationToken)
+            ?? throw new LicenseCheckException(SuiteCopy.LicenseValidationFailedMessage);
+    }
+
     /// <summary>
     /// Connections are at most 8 seconds to connect and 15 seconds per request overall. They are
     /// recycled every 2 minutes so DNS changes are picked up.

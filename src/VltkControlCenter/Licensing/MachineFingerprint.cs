@@ -63,4 +63,23 @@ public static partial class MachineFingerprint
     private static string NormalizeId(string? value)
         => new((value ?? "").Where(char.IsLetterOrDigit).Select(char.ToUpperInvariant).ToArray());
 
+    private static void AddWmiValues(List<string> values, string source, string property)
+    {
+        try
+        {
+            using var searcher = new System.Management.ManagementObjectSearcher($"SELECT {property} FROM {source}");
+            using var results = searcher.Get();
+            foreach (var item in results)
+            {
+                var value = NormalizeId(item[property]?.ToString());
+                if (value.Length > 0)
+                    values.Add(property + ":" + value);
+            }
+        }
+        catch
+        {
+            // A failed query adds nothing; GetCurrent then falls back or reports that no id exists.
+        }
+    }
+
 }

@@ -43,7 +43,7 @@ namespace VltkControlCenter.Services
                 update);
         }
 
-        public async Task DownloadAndRestartAsync(UpdateInfo update, Action<int> progress)
+        public async Task DownloadAndRestartAsync(UpdateInfo update, Action<int> progress, Action? beforeRestart = null)
         {
             if (_manager is null)
                 throw new InvalidOperationException("Update URL tanımlı değil.");
@@ -53,6 +53,7 @@ namespace VltkControlCenter.Services
             // missing config files give no backup and no error.
             AppDataPaths.CreateConfigBackup("pre-update");
             await _manager.DownloadUpdatesAsync(update, progress);
+            beforeRestart?.Invoke();
             // Applies the update and restarts the app, so nothing after this call should be relied
             // on to run.
             _manager.ApplyUpdatesAndRestart(update.TargetFullRelease);

@@ -1,0 +1,83 @@
+// Stand-in for the program's hidden string table, which the first commit does not hold. Each
+// member returns its own name, so every value stays distinct and non-empty; no hidden string is
+// decoded or guessed here.
+namespace App.Resources;
+
+internal static class StringTable
+{
+    public static string CachedString13() => nameof(CachedString13);
+    public static string CachedString14() => nameof(CachedString14);
+    public static string CachedString15() => nameof(CachedString15);
+    public static string CachedString97() => nameof(CachedString97);
+    public static string CachedString118() => nameof(CachedString118);
+    public static string CachedString121() => nameof(CachedString121);
+    public static string CachedString122() => nameof(CachedString122);
+    public static string CachedString123() => nameof(CachedString123);
+    public static string CachedString124() => nameof(CachedString124);
+    public static string CachedString125() => nameof(CachedString125);
+    public static string CachedString126() => nameof(CachedString126);
+    public static string CachedString127() => nameof(CachedString127);
+    public static string CachedString142() => nameof(CachedString142);
+    public static string CachedString143() => nameof(CachedString143);
+    public static string CachedString144() => nameof(CachedString144);
+    public static string CachedString145() => nameof(CachedString145);
+    public static string CachedString146() => nameof(CachedString146);
+    public static string CachedString147() => nameof(CachedString147);
+    public static string CachedString148() => nameof(CachedString148);
+    public static string CachedString149() => nameof(CachedString149);
+    public static string CachedString150() => nameof(CachedString150);
+    public static string CachedString151() => nameof(CachedString151);
+    public static string CachedString152() => nameof(CachedString152);
+    public static string CachedString153() => nameof(CachedString153);
+    public static string CachedString154() => nameof(CachedString154);
+    public static string CachedString155() => nameof(CachedString155);
+    public static string CachedString156() => nameof(CachedString156);
+    public static string CachedString157() => nameof(CachedString157);
+    public static string CachedString158() => nameof(CachedString158);
+    public static string CachedString159() => nameof(CachedString159);
+    public static string CachedString160() => nameof(CachedString160);
+    public static string CachedString161() => nameof(CachedString161);
+    public static string CachedString162() => nameof(CachedString162);
+    public static string CachedString163() => nameof(CachedString163);
+    public static string CachedString164() => nameof(CachedString164);
+    public static string CachedString165() => nameof(CachedString165);
+    public static string CachedString166() => nameof(CachedString166);
+    public static string CachedString167() => nameof(CachedString167);
+    public static string CachedString168() => nameof(CachedString168);
+    public static string CachedString169() => nameof(CachedString169);
+    public static string CachedString170() => nameof(CachedString170);
+    public static string CachedString171() => nameof(CachedString171);
+    public static string CachedString172() => nameof(CachedString172);
+    public static string CachedString173() => nameof(CachedString173);
+    public static string CachedString174() => nameof(CachedString174);
+    public static string CachedString175() => nameof(CachedString175);
+    public static string CachedString176() => nameof(CachedString176);
+    public static string CachedString235() => nameof(CachedString235);
+    public static string CachedString236() => nameof(CachedString236);
+    public static string CachedString237() => nameof(CachedString237);
+    public static string CachedString238() => nameof(CachedString238);
+    public static string CachedString239() => nameof(CachedString239);
+    public static string CachedString240() => nameof(CachedString240);
+    public static string CachedString241() => nameof(CachedString241);
+    public static string CachedString242() => nameof(CachedString242);
+    public static string CachedString243() => nameof(CachedString243);
+    public static string CachedString244() => nameof(CachedString244);
+    public static string CachedString245() => nameof(CachedString245);
+    public static string CachedString246() => nameof(CachedString246);
+    public static string CachedString247() => nameof(CachedString247);
+    public static string CachedString248() => nameof(CachedString248);
+    public static string CachedString249() => nameof(CachedString249);
+    public static string CachedString339() => nameof(CachedString339);
+    public static string CachedString401() => nameof(CachedString401);
+    public static string CachedString402() => nameof(CachedString402);
+    public static string CachedString403() => nameof(CachedString403);
+    public static string CachedString404() => nameof(CachedString404);
+    public static string CachedString405() => nameof(CachedString405);
+    public static string CachedString406() => nameof(CachedString406);
+    public static string CachedString407() => nameof(CachedString407);
+    public static string CachedString408() => nameof(CachedString408);
+    public static string CachedString409() => nameof(CachedString409);
+    public static string CachedString410() => nameof(CachedString410);
+    public static string CachedString411() => nameof(CachedString411);
+    public static string CachedString412() => nameof(CachedString412);
+}
