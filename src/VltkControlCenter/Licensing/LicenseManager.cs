@@ -296,24 +296,24 @@ public sealed partial class LicenseManager
     private async Task<LicenseResponse> SendLicenseRequestAsync(string path, object? payload, CancellationToken cancellationToken)
     {
         using var response = await SendHttpAsync(_httpClient, new Uri(new Uri(_options.ApiBaseUrl), path), payload, cancellationToken);
-        if (!response.IsSuccessStatusCode)
+        LicenseResponse? reply = null;
+        try
         {
-            // A refusal is thrown as LicenseCheckException, so the caller never replaces it with
-            // the offline lease. A body that is not JSON still gives the generic message.
-            string? message = null;
-            try
-            {
-                message = (await response.Content.ReadFromJsonAsync<LicenseResponse>(_jsonOptions, cancellationToken))?.Message;
-            }
-            catch (JsonException)
-            {
-            }
-
-            throw new LicenseCheckException(message ?? SuiteCopy.LicenseValidationFailedMessage);
+            reply = await response.Content.ReadFromJsonAsync<LicenseResponse>(_jsonOptions, cancellationToken);
+        }
+        catch (JsonException) when (!response.IsSuccessStatusCode)
+        {
+            // A refusal whose body is not JSON still gives the generic message below.
         }
 
-        return await response.Content.ReadFromJsonAsync<LicenseResponse>(_jsonOptions, cancellationToken)
-            ?? throw new LicenseCheckException(SuiteCopy.LicenseValidationFailedMessage);
+        // A refusal is thrown as LicenseCheckException, so the caller never replaces it with the
+        // offline lease.
+        if (!response.IsSuccessStatusCode || reply is null)
+        {
+            throw new LicenseCheckException(reply?.Message ?? SuiteCopy.LicenseValidationFailedMessage);
+        }
+
+        return reply;
     }
 
     /// <summary>
