@@ -84,28 +84,28 @@ internal static class LicenseVerifier
             return false;
         }
 
+        LicenseLease? read = null;
         try
         {
-            lease = JsonSerializer.Deserialize<LicenseLease>(payload, JsonOptions);
+            read = JsonSerializer.Deserialize<LicenseLease>(payload, JsonOptions);
         }
         catch (JsonException)
         {
         }
 
-        if (lease is null || !string.Equals(lease.LicenseKey, licenseKey, StringComparison.Ordinal))
+        if (read is null || !string.Equals(read.LicenseKey, licenseKey, StringComparison.Ordinal))
         {
-            lease = null;
             reason = "Lease bukan untuk lisensi ini.";
             return false;
         }
 
-        if (!string.Equals(lease.MachineId, machineId, StringComparison.Ordinal))
+        if (!string.Equals(read.MachineId, machineId, StringComparison.Ordinal))
         {
-            lease = null;
             reason = "Lease bukan untuk perangkat ini.";
             return false;
         }
 
+        lease = read;
         reason = "";
         return true;
     }

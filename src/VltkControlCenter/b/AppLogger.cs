@@ -11,7 +11,7 @@ public static class AppLogger
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(PathName)!);
+            Directory.CreateDirectory(Services.AppDataPaths.DataRoot);
             File.AppendAllText(PathName, $"{DateTime.Now:O} {eventName}{(exception is null ? "" : " " + exception)}{Environment.NewLine}");
         }
         catch
