@@ -21,7 +21,7 @@ public partial class App : Application
     protected override async void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
-        var splash = new b.SplashWindow();
+        var splash = new SplashWindow();
         var allowLaunch = false;
         MainWindow = splash;
         // The splash is the main window until launch. Closing it before allowLaunch is set ends
@@ -35,17 +35,17 @@ public partial class App : Application
         {
             return;
         }
-        b.AppLogger.wg("App_OnStartup");
+        AppLogger.Log("App_OnStartup");
         try
         {
-            splash.tc("Membaca lisensi");
+            splash.ShowStatus("Membaca lisensi");
             Services.AppDataPaths.EnsureMigrated();
             CommercialOptions = Licensing.CommercialOptions.Load();
             // Licence validation and the update check only run when commercial options are
             // enabled.
             if (CommercialOptions.Enabled)
             {
-                splash.tc("Memvalidasi lisensi");
+                splash.ShowStatus("Memvalidasi lisensi");
                 LicenseManager = new Licensing.LicenseManager(CommercialOptions);
                 var validation = await LicenseManager.ValidateStoredLicenseAsync(requireOnline: false);
                 // Every await may resume after the splash was closed, so each one is followed by a
@@ -65,7 +65,7 @@ public partial class App : Application
                     }
                     else
                     {
-                        splash.tc("Menunggu login");
+                        splash.ShowStatus("Menunggu login");
                         var dialog = new ActivationWindow(LicenseManager, validation.Message);
                         // Cancelling or closing the login dialog ends the application.
                         if (dialog.ShowDialog() != true)
@@ -83,7 +83,7 @@ public partial class App : Application
 
                 try
                 {
-                    splash.tc("Memeriksa update...");
+                    splash.ShowStatus("Memeriksa update...");
                     var updates = new UpdateService(CommercialOptions);
                     var updateResult = await updates.CheckAsync();
                     if (Dispatcher.HasShutdownStarted)
@@ -94,7 +94,7 @@ public partial class App : Application
                     // here.
                     if (!updateResult.Installed)
                     {
-                        splash.tc("Update wajib", updateResult.Message);
+                        splash.ShowStatus("Update wajib", updateResult.Message);
                         MessageBox.Show(updateResult.Message + "\nAplikasi lama tidak dapat dipakai sebelum diperbarui.", "VLTK Control Center", MessageBoxButton.OK, MessageBoxImage.Warning);
                         Shutdown();
                         return;
@@ -102,8 +102,8 @@ public partial class App : Application
                     if (updateResult.Available && updateResult.Update is not null)
                     {
                         var targetVersion = updateResult.Update.TargetFullRelease.Version;
-                        splash.tc($"Mengunduh v{targetVersion}");
-                        await updates.DownloadAndRestartAsync(updateResult.Update, splash.tc, () => splash.tc(StringTable.CachedString339(), null));
+                        splash.ShowStatus($"Mengunduh v{targetVersion}");
+                        await updates.DownloadAndRestartAsync(updateResult.Update, splash.ShowDownloadProgress, () => splash.ShowStatus(StringTable.CachedString339(), null));
                         if (Dispatcher.HasShutdownStarted)
                         {
                             return;
@@ -116,7 +116,7 @@ public partial class App : Application
                     {
                         return;
                     }
-                    await splash.tc("Update tidak aktif", exception);
+                    await splash.ShowStatus("Update tidak aktif", exception);
                     if (Dispatcher.HasShutdownStarted)
                     {
                         return;
@@ -124,7 +124,7 @@ public partial class App : Application
                 }
             }
 
-            splash.tc("Menyiapkan aplikasi");
+            splash.ShowStatus("Menyiapkan aplikasi");
             var main = new MainWindow();
             // The flag is set before the splash closes, so its Closed handler does not shut the
             // application down.
@@ -133,12 +133,12 @@ public partial class App : Application
             main.Show();
             ShutdownMode = ShutdownMode.OnMainWindowClose;
             splash.Close();
-            b.AppLogger.wg("App_OnStartup_Berhasil");
+            AppLogger.Log("App_OnStartup_Berhasil");
         }
         catch (Exception exception)
         {
-            b.AppLogger.wg("App_OnStartup_Error", exception);
-            MessageBox.Show("Gagal memulai aplikasi:\n\n" + exception.Message + "\n\nCek log di:\n" + b.AppLogger.PathName, "VLTK Control Center", MessageBoxButton.OK, MessageBoxImage.Error);
+            AppLogger.Log("App_OnStartup_Error", exception);
+            MessageBox.Show("Gagal memulai aplikasi:\n\n" + exception.Message + "\n\nCek log di:\n" + AppLogger.PathName, "VLTK Control Center", MessageBoxButton.OK, MessageBoxImage.Error);
             Shutdown();
         }
     }
